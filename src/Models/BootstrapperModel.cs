@@ -17,6 +17,7 @@ using Microsoft.Win32;
 
 using Common.Plugin;
 using Common.Plugin.Interfaces;
+using ErrorEventArgs = Microsoft.Tools.WindowsInstallerXml.Bootstrapper.ErrorEventArgs;
 
 namespace Common.Installer.Core.Models
 {

@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Net.Http;
 using System.Threading.Tasks;
 using System.Windows.Threading;
 using Common.Installer.Core.DataModels;
+using Common.Installer.Core.Helpers;
 
 namespace Common.Installer.Core.Models
 {
@@ -36,8 +38,17 @@ namespace Common.Installer.Core.Models
         {
         }
         
+        /// <summary>
+        /// Writes nda.json beside id.dat, in the app-data folder of the product (of its Chinese build
+        /// under "&lt;name&gt; cn").
+        /// </summary>
         public void SaveModelToFile(NdaDataModel ndaDataModel)
         {
+            BootstrapperDataModel dataModel = BootstrapperModel.Instance.BootstrapperDataModel;
+            string appDataFolderName = dataModel.IsChineseVersion ? $"{dataModel.ApplicationName} cn" : dataModel.ApplicationName;
+            string appDataDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), appDataFolderName);
+            Directory.CreateDirectory(appDataDirectory);
+            File.WriteAllText(Path.Combine(appDataDirectory, "nda.json"), SerializeHelper.SerializeObject(ndaDataModel));
         }
 
         public void SendStatistic(string email, string name)

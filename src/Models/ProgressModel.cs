@@ -224,7 +224,7 @@ namespace Common.Installer.Core.Models
 
         public int GetCommonPercentage()
         {
-            return GetDownloadedPercentage() / 3 * 2 + GetCopiedPercentage() / 3;
+            return (GetDownloadedPercentage() * 2 + GetCopiedPercentage()) / 3;
         }
 
         public int GetDownloadedPercentage()

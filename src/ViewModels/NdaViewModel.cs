@@ -2,6 +2,7 @@ using System;
 using System.Net.Http;
 using System.Windows;
 using System.Windows.Input;
+using Common.Installer.Core.DataModels;
 using Common.Installer.Core.Helpers;
 using Common.Installer.Core.Localizer.Helpers;
 using Common.Installer.Core.Models;
@@ -53,7 +54,7 @@ namespace Common.Installer.Core.ViewModels
 
         private void OnWindowLoadedCommandExecute()
         {
-
+            _ndaModel.CheckStatisticUrlAvailable();
         }
 
         private void OnNdaRequestError(Exception error)
@@ -92,6 +93,7 @@ namespace Common.Installer.Core.ViewModels
 
 
             // Only sends the request. Moving on waits for NdaRequestComplete.
+            _ndaModel.SaveModelToFile(new NdaDataModel { Name = NameText, Email = EmailText });
             _ndaModel.SendStatistic(EmailText, NameText);
         }
 

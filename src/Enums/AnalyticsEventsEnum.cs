@@ -1,0 +1,10 @@
+namespace Common.Installer.Core.Enums
+{
+    public enum AnalyticsEventsEnum
+    {
+        InstallerStarted,
+        EmailEntered,
+        InstalledAppLaunched,
+        InstallerClosed
+    }
+}

@@ -1,0 +1,9 @@
+namespace Common.Installer.Core.Enums
+{
+    public enum ViewType
+    {
+        SelectView,
+        ProgressView,
+        CompleteView
+    }
+}

@@ -1,0 +1,7 @@
+namespace Common.Installer.Core.Interfaces
+{
+    public interface IInstallerView
+    {
+        IInstallViewModel ViewModel { get; set; }
+    }
+}
