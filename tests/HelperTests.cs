@@ -21,9 +21,7 @@ namespace Common.Installer.Core.Tests
         public HelperTests(InstallerFixture fixture)
         {
             _fixture = fixture;
-            InstallerFixture.Clean();
-            _fixture.PublishVersion("1.0.0", "v1");
-            _fixture.Start();
+            _fixture.Reset();
         }
 
         private int CountPosts(string text)

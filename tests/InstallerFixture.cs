@@ -139,6 +139,14 @@ namespace Common.Installer.Core.Tests
 
         public InstallerFixture()
         {
+            Reset();
+        }
+
+        /// <summary>
+        /// Nothing installed, version 1.0.0 on the server, Init done.
+        /// </summary>
+        public void Reset()
+        {
             Clean();
             PublishVersion("1.0.0", "v1");
             Start();

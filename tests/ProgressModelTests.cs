@@ -24,9 +24,7 @@ namespace Common.Installer.Core.Tests
         public ProgressModelTests(InstallerFixture fixture)
         {
             _fixture = fixture;
-            InstallerFixture.Clean();
-            _fixture.PublishVersion("1.0.0", "v1");
-            _fixture.Start();
+            _fixture.Reset();
             _progress = ProgressModel.Instance;
         }
 

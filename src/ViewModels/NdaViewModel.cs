@@ -20,7 +20,16 @@ namespace Common.Installer.Core.ViewModels
 
         public bool IsAgree { get; set; }
 
-        public bool IsActiveAcceptButton { get; set; }
+        private bool _isActiveAcceptButton;
+        public bool IsActiveAcceptButton
+        {
+            get => _isActiveAcceptButton;
+            set
+            {
+                _isActiveAcceptButton = value;
+                OnPropertyChanged(nameof(IsActiveAcceptButton));
+            }
+        }
         
         public string NameText { get; set; }
 

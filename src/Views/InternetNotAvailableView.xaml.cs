@@ -1,5 +1,5 @@
 using System.Windows;
-using Common.Installer.Core.Helpers;
+using Common.Installer.Core.ViewModels;
 
 namespace Common.Installer.Core.Views
 {
@@ -12,12 +12,7 @@ namespace Common.Installer.Core.Views
 
         private void OnTryAgain(object sender, RoutedEventArgs e)
         {
-            var path = ProcessHelper.GetCurrentInstallerSourcePath();
-            if (!string.IsNullOrEmpty(path))
-            {
-                ProcessHelper.RunAsAdministrator(path);
-            }
-
+            CompleteViewModel.Instance.TryAgainCommand.Execute(null);
             Close();
         }
     }
