@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text;
+using System.Threading.Tasks;
 using Common.Helpers;
 using Common.Installer.Core.DataModels;
 using Common.Installer.Core.Exceptions;
@@ -52,11 +54,16 @@ namespace Common.Installer.Core.Tests
         [Fact]
         public void Install_DownloadsCopiesExtractsAndRegistersTheProduct()
         {
+            bool downloadedAll = false, copiedAll = false;
+            _progress.DownloadAllFilesComplete = catalog => downloadedAll = true;
+            _progress.CopyAllFilesComplete = catalog => copiedAll = true;
             BootstrapperModel.Instance.PlanInstall();
             BootstrapperModel.Instance.ApplyPlan();
             _progress.Install();
             _progress.CopyFiles();
 
+            Assert.True(downloadedAll);
+            Assert.True(copiedAll);
             Assert.Equal("v1", File.ReadAllText(ExePath));
             Assert.Equal("v1", File.ReadAllText(ReadmePath));
             Assert.Equal(100, _progress.GetDownloadedPercentage());
@@ -103,6 +110,18 @@ namespace Common.Installer.Core.Tests
 
             Assert.Equal(requests, _fixture.Server.Requests.Count);
             Assert.Equal("v1", File.ReadAllText(ExePath));
+        }
+
+        [Fact]
+        public void Install_WithAServedFileUnlikeTheCatalogsSize_CopiesWhatTheServerHolds()
+        {
+            _fixture.Server.Files["/files/TestApp.exe"] = Encoding.UTF8.GetBytes("v1, rebuilt");
+            BootstrapperModel.Instance.PlanInstall();
+            BootstrapperModel.Instance.ApplyPlan();
+            _progress.Install();
+
+            Assert.True(Task.Run(() => _progress.CopyFiles()).Wait(TimeSpan.FromSeconds(20)));
+            Assert.Equal("v1, rebuilt", File.ReadAllText(ExePath));
         }
 
         [Fact]
@@ -163,11 +182,30 @@ namespace Common.Installer.Core.Tests
             Assert.DoesNotContain(InstallerFixture.ShortcutPaths, File.Exists);
             _fixture.Start();
             Assert.False(BootstrapperModel.Instance.IsInstalled);
+
+            // An install folder named after the application: only the application's folder in it goes.
+            string chosenFolder = Path.Combine(InstallerFixture.Root, InstallerFixture.ApplicationName);
+            string usersFile = Path.Combine(chosenFolder, "notes.txt");
+            Directory.CreateDirectory(chosenFolder);
+            File.WriteAllText(usersFile, "mine");
+            _fixture.Engine.Variables["BurnVariable"] = chosenFolder;
+            RunInstall(_progress);
+            BootstrapperModel.Instance.PlanUnistall();
+            BootstrapperModel.Instance.ApplyPlan();
+            _progress.Uninstall();
+
+            Assert.True(File.Exists(usersFile));
+            Assert.False(Directory.Exists(Path.Combine(chosenFolder, InstallerFixture.ApplicationName)));
         }
 
         [Fact]
-        public void Install_FailsOnAMissingRemoteFileADamagedSavedCatalogOrNoCatalog()
+        public void Install_FailsOnAnUnwritableDownloadAMissingRemoteFileADamagedSavedCatalogOrNoCatalog()
         {
+            string blockedDownload = Path.Combine(InstallerFixture.TempPath, "TestApp.exe");
+            Directory.CreateDirectory(blockedDownload);
+            Assert.Throws<Exception>(() => _progress.Install());
+            Directory.Delete(blockedDownload);
+
             _fixture.Server.Files.Remove("/files/data.zip");
             Assert.Throws<RemoteResourceNotFoundException>(() => _progress.Install());
 

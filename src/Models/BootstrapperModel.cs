@@ -146,7 +146,9 @@ namespace Common.Installer.Core.Models
             InitWindows();
             
             // With no UI or embedded UI, the command-line action is planned and applied directly.
-            // Otherwise the dialog blocks until it closes. Quit(0) follows in both cases.
+            // Otherwise the dialog blocks until it closes. Quit follows in both cases, with 1602
+            // (ERROR_INSTALL_USEREXIT) when an engine error, a failed step or the user's cancel
+            // marked the run canceled, else 0.
             switch (Bootstrapper.Command.Display)
             {
                 case Display.None:
@@ -159,7 +161,7 @@ namespace Common.Installer.Core.Models
                     break;
             }
 
-            Bootstrapper.Engine.Quit(0);
+            Bootstrapper.Engine.Quit(IsCanceled ? 1602 : 0);
         }
 
         public void CloseRunningApp()
@@ -387,10 +389,9 @@ namespace Common.Installer.Core.Models
                 {
                     return;
                 }
-                // Every occurrence of the application name is removed, then GetDirectoryName drops
-                // the last segment. For example, "...\Vendor\Editor\Editor.exe" becomes
-                // "...\Vendor".
-                string manufacturerFolderPath = appPath.Replace(BootstrapperDataModel.ApplicationName, string.Empty);
+                // GetDirectoryName drops the exe, then the application's folder. For example,
+                // "...\Vendor\Editor\Editor.exe" becomes "...\Vendor".
+                string manufacturerFolderPath = Path.GetDirectoryName(appPath);
                 ManufacturerFolderPath = Path.GetDirectoryName(manufacturerFolderPath);
             }
             catch (Exception e)
@@ -424,6 +425,7 @@ namespace Common.Installer.Core.Models
             }
             
             string installedVersion = installedApplicationKey?.GetValue("DisplayVersion")?.ToString();
+            installedApplicationKey?.Close();
             // With no DisplayVersion, IsInstalled stays true but both version flags stay false.
             if (installedVersion == null)
             {
@@ -464,12 +466,16 @@ namespace Common.Installer.Core.Models
                         publisher == BootstrapperDataModel.ManufacturerName &&
                         displayName == BootstrapperDataModel.ApplicationName)
                     {
+                        subKey.Close();
                         subKey = displayIconSubKey.OpenSubKey(subKeyName, isWritable);
+                        displayIconSubKey.Close();
                         return subKey;
                     }
+                    subKey.Close();
                 }
             }
 
+            displayIconSubKey.Close();
             return null;
         }
 

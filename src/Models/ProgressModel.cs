@@ -124,7 +124,7 @@ namespace Common.Installer.Core.Models
             }
             foreach (var fileItem in _catalog.List)
             {
-                while (!fileItem.IsDownloaded || !File.Exists(fileItem.FullTempPathFileName) || (new FileInfo(fileItem.FullTempPathFileName).Length != fileItem.Size && Path.GetFileName(fileItem.FullTempPathFileName) != Path.GetFileName(_localPathToCatalog)))
+                if (!fileItem.IsDownloaded || !File.Exists(fileItem.FullTempPathFileName) || (new FileInfo(fileItem.FullTempPathFileName).Length != fileItem.Size && Path.GetFileName(fileItem.FullTempPathFileName) != Path.GetFileName(_localPathToCatalog)))
                 {
                     DownloadFile(fileItem);
                 }
@@ -160,7 +160,7 @@ namespace Common.Installer.Core.Models
             {
                 ExtractAllFilesComplete?.Invoke(_catalog);
             }
-            if (_catalog.List.Count(x => x.IsCopied) == _catalog.List.Count)
+            if (_catalog.List.Count(x => x.IsCopied || x.IsExtracted) == _catalog.List.Count)
             {
                 CopyAllFilesComplete?.Invoke(_catalog);
             }
@@ -314,7 +314,7 @@ namespace Common.Installer.Core.Models
         {
             long totalSizeToLoad = _catalog.List.Sum(x => x.Size) + new FileInfo(Assembly.GetExecutingAssembly().Location).Length;
             //Validate temp directory
-            long availableTempSpace = GetFreeSpace(Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.Templates)));
+            long availableTempSpace = GetFreeSpace(Path.GetPathRoot(Path.GetTempPath()));
             if (availableTempSpace < totalSizeToLoad)
             {
                 throw new NotEnoughAvailableFreeSpaceException($"Insufficient disk space: {availableTempSpace} < {totalSizeToLoad}");
@@ -420,13 +420,13 @@ namespace Common.Installer.Core.Models
                         Directory.CreateDirectory(localRemoteFilePath);
                     }
                     webClient.DownloadFile(urlPath, catalogFileItem.FullTempPathFileName);
+                    if (!catalogFileItem.IsDownloaded)
+                    {
+                        DownloadFileCompleted(catalogFileItem);
+                    }
                     if (_catalog.List.Count(x => x.IsDownloaded) == _catalog.List.Count)
                     {
                         DownloadAllFilesCompleted();
-                    }
-                    else
-                    {
-                        DownloadFileCompleted(catalogFileItem);
                     }
                 }
                 catch (WebException webException)
@@ -439,6 +439,7 @@ namespace Common.Installer.Core.Models
                     {
                         ProcessHelper.AskTryAgainConfirmation();
                         DownloadFile(catalogFileItem);
+                        return;
                     }
                     if (webException.Status == WebExceptionStatus.ProtocolError)
                     {
@@ -446,6 +447,7 @@ namespace Common.Installer.Core.Models
                         throw new RemoteResourceNotFoundException($"Remote resource not found [{urlPath}]", webException);
                     }
                     Logger.Error($"WebException on {catalogFileItem.Name} : {webException.ExceptionMessage()}.");
+                    throw new Exception($"Downloading error {catalogFileItem.Name}", webException);
                 }
                 catch (Exception exception)
                 {
