@@ -391,8 +391,8 @@ namespace Common.Installer.Core.Models
                 }
                 // GetDirectoryName drops the exe, then the application's folder. For example,
                 // "...\Vendor\Editor\Editor.exe" becomes "...\Vendor".
-                string manufacturerFolderPath = Path.GetDirectoryName(appPath);
-                ManufacturerFolderPath = Path.GetDirectoryName(manufacturerFolderPath);
+                string applicationFolderPath = Path.GetDirectoryName(appPath);
+                ManufacturerFolderPath = Path.GetDirectoryName(applicationFolderPath);
             }
             catch (Exception e)
             {
@@ -447,16 +447,16 @@ namespace Common.Installer.Core.Models
         /// </summary>
         private RegistryKey GetUninstall32Key(bool isWritable = false)
         {
-            string displayIconSubKeyName = @"SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall";
-            RegistryKey displayIconSubKey = Registry.LocalMachine.OpenSubKey(displayIconSubKeyName);
-            if (displayIconSubKey == null)
+            string uninstallKeyName = @"SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall";
+            RegistryKey uninstallKey = Registry.LocalMachine.OpenSubKey(uninstallKeyName);
+            if (uninstallKey == null)
             {
                 return null;
             }
 
-            foreach (string subKeyName in displayIconSubKey.GetSubKeyNames())
+            foreach (string subKeyName in uninstallKey.GetSubKeyNames())
             {
-                RegistryKey subKey = displayIconSubKey.OpenSubKey(subKeyName);
+                RegistryKey subKey = uninstallKey.OpenSubKey(subKeyName);
                 if (subKey != null)
                 {
                     var publisher = subKey.GetValue("Publisher")?.ToString();
@@ -467,15 +467,15 @@ namespace Common.Installer.Core.Models
                         displayName == BootstrapperDataModel.ApplicationName)
                     {
                         subKey.Close();
-                        subKey = displayIconSubKey.OpenSubKey(subKeyName, isWritable);
-                        displayIconSubKey.Close();
+                        subKey = uninstallKey.OpenSubKey(subKeyName, isWritable);
+                        uninstallKey.Close();
                         return subKey;
                     }
                     subKey.Close();
                 }
             }
 
-            displayIconSubKey.Close();
+            uninstallKey.Close();
             return null;
         }
 
