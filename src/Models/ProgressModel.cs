@@ -347,14 +347,14 @@ namespace Common.Installer.Core.Models
             //Open catalog file if exist
             if (File.Exists(_localPathToCatalog))
             {
-                string cath = string.Empty;
+                string catalogText = string.Empty;
                 using (StreamReader sr = File.OpenText(_localPathToCatalog))
                 {
-                    cath = sr.ReadToEnd();
+                    catalogText = sr.ReadToEnd();
                 }
                 try
                 {
-                    res = SerializeHelper.DeserializeJson<CatalogDataModel>(cath);
+                    res = SerializeHelper.DeserializeJson<CatalogDataModel>(catalogText);
                 }
                 catch (Exception e)
                 {
